@@ -1,3 +1,15 @@
+using EntraMigrationAgent;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        ApplicationConfiguration.Initialize();
+        Application.Run(new MainForm());
+    }
+}
+
 /// <summary>
 /// Settings applied once at startup, before any form is created.
 /// </summary>
@@ -7,6 +19,5 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }

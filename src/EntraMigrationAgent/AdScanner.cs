@@ -38,7 +38,7 @@ public sealed class AdScanner
     {
         if (settings.Username.Contains("\\"))
         {
-            var parts = settings.Username.Split('\\', 2);
+            var parts = settings.Username.Split(['\\'], 2);
             return new NetworkCredential(parts[1], settings.Password, parts[0]);
         }
 
@@ -57,7 +57,7 @@ public sealed class AdScanner
         {
             // A dotted name becomes one DC component per label, e.g. "ad.local" gives
             // "DC=ad,DC=local".
-            return string.Join(',', domain.Split('.').Select(x => "DC=" + x));
+            return string.Join(",", domain.Split('.').Select(x => "DC=" + x));
         }
 
         // With no usable domain, the rootDSE (null base, base scope) is asked for its default
@@ -81,9 +81,10 @@ public sealed class AdScanner
     {
         EnsureConnected();
         var results = new List<AdObjectDto>();
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        // Each selected DN is searched with subtree scope, so checking a parent and a child
-        // returns the child's objects twice.
+        // Each selected DN is searched with subtree scope; an object that a parent and its checked
+        // child both hold is kept once.
         foreach (var dn in selectedDns)
         {
             var request = new SearchRequest(
@@ -95,6 +96,11 @@ public sealed class AdScanner
             var response = (SearchResponse)_connection!.SendRequest(request);
             foreach (SearchResultEntry entry in response.Entries)
             {
+                if (!seen.Add(entry.DistinguishedName))
+                {
+                    continue;
+                }
+
                 var classes = GetValues(entry, "objectClass");
                 // Computer is tested first because computer objects also carry the user class;
                 // anything neither computer nor group counts as a user.

@@ -91,7 +91,7 @@ public sealed class MainForm : Form
         _next.Anchor = AnchorStyles.Right;
         _next.Click += async (_, _) => await NextAsync();
 
-        nav.Controls.AddRange([_status, _previous, _next]);
+        nav.Controls.AddRange([_previous, _next, _status]);
         // Buttons are placed from the right edge on each resize: Previous 260px and Next 130px
         // from the panel's right side.
         nav.SizeChanged += (s, _) =>
@@ -151,7 +151,7 @@ public sealed class MainForm : Form
         _content.Controls.Clear();
         RenderSidebar();
         _previous.Enabled = _step > 0;
-        // On the last step Next is labelled Finish but only keeps the wizard on that page.
+        // On the last step Next is labelled Finish and ends the wizard.
         _next.Text = _step == _steps.Length - 1 ? "Finish" : "Next";
         _status.Text = "";
 
@@ -295,12 +295,10 @@ public sealed class MainForm : Form
     {
         _content.Controls.Add(Label("AD Server URL / Domain Controller", 70));
         _adServer = TextBox("", 95);
-        _adServer.PlaceholderText = "dc01.admigration.local or 10.10.10.10";
         _content.Controls.Add(_adServer);
 
         _content.Controls.Add(Label("Username", 145));
         _adUser = TextBox("", 170);
-        _adUser.PlaceholderText = "DOMAIN\\svc-migration or svc-migration";
         _content.Controls.Add(_adUser);
 
         _content.Controls.Add(Label("Password", 220));
@@ -309,7 +307,6 @@ public sealed class MainForm : Form
 
         _content.Controls.Add(Label("Domain", 295));
         _adDomain = TextBox("", 320);
-        _adDomain.PlaceholderText = "ad.local or DC=ad,DC=local";
         _content.Controls.Add(_adDomain);
 
         // Port follows this box in NextAsync: 636 when checked, 389 otherwise.
@@ -362,6 +359,7 @@ public sealed class MainForm : Form
     {
         try
         {
+            var status = "";
             if (_step == 1)
             {
                 // The URL is stored before sign-in so the request goes to the address just typed.
@@ -394,14 +392,20 @@ public sealed class MainForm : Form
                 };
 
                 _scanner.Connect(settings);
-                _status.Text = $"Connected to AD. Base DN: {_scanner.BaseDn}";
+                status = $"Connected to AD. Base DN: {_scanner.BaseDn}";
             }
 
-            // Only advances up to the last page; on the last page Next does nothing further.
+            // Advances up to the last page; there, Finish ends the wizard.
             if (_step < _steps.Length - 1)
             {
                 _step++;
                 RenderStep();
+                // Set after RenderStep, which clears the bar, so the next page shows it.
+                _status.Text = status;
+            }
+            else
+            {
+                Close();
             }
         }
         catch (Exception ex)

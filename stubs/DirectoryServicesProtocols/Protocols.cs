@@ -1,0 +1,150 @@
+// Stand-in for System.DirectoryServices.Protocols, whose LdapConnection under Mono only throws
+// NotImplementedException. It holds just the members that AdScanner calls and hands each one on to
+// Mono's Novell.Directory.Ldap.
+using System.Collections;
+using System.Net;
+using Ldap = Novell.Directory.Ldap;
+
+namespace System.DirectoryServices.Protocols;
+
+/// <summary>
+/// Novell has no SPNEGO: every bind is a simple bind with the name a domain controller takes.
+/// </summary>
+public enum AuthType
+{
+    Negotiate = 2
+}
+
+/// <summary>
+/// Referrals and continuation references are never followed.
+/// </summary>
+public enum ReferralChasingOptions
+{
+    None = 0
+}
+
+/// <summary>
+/// The values are Novell's scope numbers.
+/// </summary>
+public enum SearchScope
+{
+    Base = Ldap.LdapConnection.SCOPE_BASE,
+    Subtree = Ldap.LdapConnection.SCOPE_SUB
+}
+
+public sealed class LdapDirectoryIdentifier(string server, int portNumber)
+{
+    public string Server { get; } = server;
+    public int PortNumber { get; } = portNumber;
+}
+
+public sealed class LdapSessionOptions
+{
+    /// <summary>
+    /// With SSL Mono checks the server's certificate against its trust store and refuses an
+    /// untrusted one.
+    /// </summary>
+    public bool SecureSocketLayer { get; set; }
+    public int ProtocolVersion { get; set; } = Ldap.LdapConnection.Ldap_V3;
+    public ReferralChasingOptions ReferralChasing { get; set; }
+    public TimeSpan SendTimeout { get; set; }
+}
+
+public sealed class LdapConnection(LdapDirectoryIdentifier identifier)
+{
+    private Ldap.LdapConnection? _ldap;
+
+    public AuthType AuthType { get; set; }
+    public NetworkCredential Credential { get; set; } = new();
+    public LdapSessionOptions SessionOptions { get; } = new();
+
+    public void Bind()
+    {
+        var ldap = new Ldap.LdapConnection { SecureSocketLayer = SessionOptions.SecureSocketLayer };
+        ldap.Constraints = new Ldap.LdapSearchConstraints { TimeLimit = (int)SessionOptions.SendTimeout.TotalMilliseconds };
+        ldap.Connect(identifier.Server, identifier.PortNumber);
+        // A domain controller takes user@domain; it refuses DOMAIN\user in a simple bind.
+        var name = string.IsNullOrEmpty(Credential.Domain) ? Credential.UserName : Credential.UserName + "@" + Credential.Domain;
+        ldap.Bind(SessionOptions.ProtocolVersion, name, Credential.Password);
+        _ldap = ldap;
+    }
+
+    /// <summary>
+    /// Binds first when Bind has not succeeded yet.
+    /// </summary>
+    public SearchResponse SendRequest(SearchRequest request)
+    {
+        if (_ldap is null)
+        {
+            Bind();
+        }
+
+        var results = _ldap!.Search(request.DistinguishedName ?? "", (int)request.Scope, request.Filter, request.Attributes, false);
+        var response = new SearchResponse();
+        while (results.hasMore())
+        {
+            try
+            {
+                response.Entries.Add(new SearchResultEntry(results.next()));
+            }
+            catch (Ldap.LdapReferralException)
+            {
+                // A continuation reference: not followed, and the search goes on.
+            }
+        }
+
+        return response;
+    }
+}
+
+public sealed class SearchRequest(string? distinguishedName, string ldapFilter, SearchScope searchScope, params string[] attributeList)
+{
+    public string? DistinguishedName { get; } = distinguishedName;
+    public string Filter { get; } = ldapFilter;
+    public SearchScope Scope { get; } = searchScope;
+    public string[] Attributes { get; } = attributeList;
+}
+
+public sealed class SearchResponse
+{
+    public List<SearchResultEntry> Entries { get; } = [];
+}
+
+public sealed class SearchResultEntry
+{
+    internal SearchResultEntry(Ldap.LdapEntry entry)
+    {
+        DistinguishedName = entry.DN;
+        foreach (Ldap.LdapAttribute attribute in entry.getAttributeSet())
+        {
+            Attributes.Add(attribute.Name, new DirectoryAttribute(attribute.StringValueArray));
+        }
+    }
+
+    public string DistinguishedName { get; }
+    public SearchResultAttributeCollection Attributes { get; } = new();
+}
+
+/// <summary>
+/// Attribute names are matched without regard to case, as LDAP does.
+/// </summary>
+public sealed class SearchResultAttributeCollection
+{
+    private readonly Dictionary<string, DirectoryAttribute> _attributes = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Null for an attribute the entry does not have.
+    /// </summary>
+    public DirectoryAttribute this[string attributeName] => _attributes.TryGetValue(attributeName, out var attribute) ? attribute : null!;
+
+    public bool Contains(string attributeName) => _attributes.ContainsKey(attributeName);
+
+    internal void Add(string attributeName, DirectoryAttribute attribute) => _attributes[attributeName] = attribute;
+}
+
+public sealed class DirectoryAttribute(string[] values) : IEnumerable
+{
+    public int Count => values.Length;
+    public object this[int index] => values[index];
+    public IEnumerator GetEnumerator() => values.GetEnumerator();
+}
