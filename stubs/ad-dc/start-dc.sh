@@ -17,10 +17,11 @@ samba-tool domain provision --realm=AD.LOCAL --domain=AD --server-role=dc --dns-
   --option="interfaces=lo" --option="bind interfaces only=yes" > "$dir/provision.log" 2>&1
 
 # The certificate is made once and kept beside this script, so Mono's trust store gets one entry.
+# Its subject is unique: Mono's store finds a certificate by the hash of its subject alone.
 tls="$here/tls"
 if [ ! -f "$tls/cert.pem" ]; then
   mkdir -p "$tls"
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/OU=$(openssl rand -hex 8)/CN=localhost" \
     -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" \
     -keyout "$tls/key.pem" -out "$tls/cert.pem" 2> /dev/null
   chmod 600 "$tls/key.pem"
