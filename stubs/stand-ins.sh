@@ -43,5 +43,7 @@ start_stand_ins() {
     --contentRoot "$PWD/stubs/MigrationApi" --UploadFolder "$MIGRATION_API_UPLOADS" &
   api_pid=$!
   dc_pid=$(stubs/ad-dc/start-dc.sh "$work/ad")
-  wait_for_port 5080
+  for port in 5080 389 636; do
+    wait_for_port "$port"
+  done
 }

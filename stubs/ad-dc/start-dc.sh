@@ -2,7 +2,8 @@
 # Stand-in for Active Directory: Debian's Samba AD DC, provisioned as a fresh domain AD.LOCAL in the
 # folder given as $1, seeded with the objects the agent scans, and started on loopback with LDAP on
 # 389 and LDAPS on 636 (a certificate for localhost that Mono is made to trust).
-# Prints the process id of Samba's process group; stop it with: kill -- -PID
+# Prints the process id of Samba's process group at once, before the ports open; stop it with:
+# kill -- -PID
 set -euo pipefail
 
 dir=$1
@@ -28,7 +29,7 @@ if [ ! -f "$tls/cert.pem" ]; then
 fi
 cert-sync --user "$tls/cert.pem" > /dev/null
 
-# Simple binds on 389 are allowed by AD; Samba refuses them without this.
+# Simple binds on 389 are allowed by AD; Samba refuses them without the first line. The rest is LDAPS.
 sed -i "/^\[global\]/a\\
 \tldap server require strong auth = no\\
 \ttls enabled = yes\\
@@ -50,14 +51,4 @@ tool computer add WS01 --computerou=OU=Sales
 tool computer add SRV01 --computerou=OU=Backend,OU=Engineering
 
 setsid samba -s "$dir/etc/smb.conf" -F --no-process-group > "$dir/samba.log" 2>&1 < /dev/null &
-pid=$!
-for _ in $(seq 60); do
-  if (echo > /dev/tcp/127.0.0.1/389) 2> /dev/null && (echo > /dev/tcp/127.0.0.1/636) 2> /dev/null; then
-    echo "$pid"
-    exit 0
-  fi
-  sleep 0.5
-done
-echo "Samba did not open ports 389 and 636; see $dir/samba.log" >&2
-kill -- -"$pid" 2> /dev/null || true
-exit 1
+echo $!
