@@ -34,7 +34,7 @@ public sealed class ApiClient
                 return false;
             }
 
-            _config.Username = apiKey;
+            _config.ApiKey = apiKey;
             return true;
         }
         catch

@@ -283,7 +283,7 @@ public sealed class MainForm : Form
         };
         _content.Controls.Add(q);
         _content.Controls.Add(Label("API Key", 100));
-        // Prefills from config so returning to this page shows what was last bound.
+        // Prefills from config: the signed-in key at first, and what was last bound on returning.
         _apiKey = TextBox(_config.ApiKey ?? "", 125);
         _content.Controls.Add(_apiKey);
         _content.Controls.Add(Label("Project", 175));

@@ -6,10 +6,10 @@ public sealed class AgentConfig
     /// Default backend; replaced by whatever is entered on the sign-in page.
     /// </summary>
     public string BackendBaseUrl { get; set; } = "https://migration-api.evtedor.example";
-    /// <summary>
-    /// Set to the sign-in API key after a successful sign-in.
-    /// </summary>
     public string? Username { get; set; }
+    /// <summary>
+    /// Set to the sign-in API key after a successful sign-in, then to the key of each successful bind.
+    /// </summary>
     public string? ApiKey { get; set; }
     public string? ProjectName { get; set; }
     public string? AgentId { get; set; }

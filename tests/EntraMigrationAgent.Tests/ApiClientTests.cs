@@ -20,10 +20,10 @@ public class ApiClientTests
     public async Task SignInStoresOnlyAKeyTheBackendKnows()
     {
         Assert.False(await _api.SignInAsync("no-such-key"));
-        Assert.Null(_config.Username);
+        Assert.Null(_config.ApiKey);
 
         Assert.True(await _api.SignInAsync(ContosoKey));
-        Assert.Equal(ContosoKey, _config.Username);
+        Assert.Equal(ContosoKey, _config.ApiKey);
     }
 
     [Fact]
@@ -32,7 +32,7 @@ public class ApiClientTests
         _config.BackendBaseUrl = "http://localhost:1";
 
         Assert.False(await _api.SignInAsync(ContosoKey));
-        Assert.Null(_config.Username);
+        Assert.Null(_config.ApiKey);
     }
 
     [Fact]
