@@ -357,6 +357,8 @@ public sealed class MainForm : Form
     /// </summary>
     private async Task NextAsync()
     {
+        // Next stays off while a request is pending, so a second click can't advance twice.
+        _next.Enabled = false;
         try
         {
             var status = "";
@@ -411,6 +413,10 @@ public sealed class MainForm : Form
         catch (Exception ex)
         {
             MessageBox.Show(ex.Message, "Agent Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+        finally
+        {
+            _next.Enabled = true;
         }
     }
 

@@ -72,7 +72,15 @@ public class WizardTests
         form.Show();
         NextUntil(form, "Sign In");
         Type(form, Environment.GetEnvironmentVariable("MIGRATION_API_URL")!, "contoso-key-1234");
+        // A second click while sign-in is pending moves one page, not two.
+        ButtonOf(form, "Next").PerformClick();
         NextUntil(form, "Enter API");
+        for (var end = DateTime.Now.AddSeconds(1); DateTime.Now < end; Thread.Sleep(10))
+        {
+            Application.DoEvents();
+        }
+
+        Assert.Equal("Enter API", Title(form));
         Type(form, "contoso-key-1234", "Contoso-Migration");
         NextUntil(form, "AD Login");
 
