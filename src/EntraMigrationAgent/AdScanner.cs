@@ -73,8 +73,7 @@ public sealed class AdScanner
         // Both OUs and plain containers are listed, sorted by DN string, so children sort by their
         // full DN text rather than nesting under parents.
         var request = new SearchRequest(_baseDn, "(|(objectClass=organizationalUnit)(objectClass=container))", SearchScope.Subtree, "distinguishedName", "name");
-        var response = (SearchResponse)_connection!.SendRequest(request);
-        return response.Entries.Cast<SearchResultEntry>().Select(e => e.DistinguishedName).OrderBy(x => x).ToList();
+        return SendPaged(request).Select(e => e.DistinguishedName).OrderBy(x => x).ToList();
     }
 
     public List<AdObjectDto> ScanObjects(IEnumerable<string> selectedDns)
@@ -93,8 +92,7 @@ public sealed class AdScanner
                 SearchScope.Subtree,
                 "distinguishedName", "name", "objectClass", "sAMAccountName", "userPrincipalName", "mail", "userAccountControl");
 
-            var response = (SearchResponse)_connection!.SendRequest(request);
-            foreach (SearchResultEntry entry in response.Entries)
+            foreach (var entry in SendPaged(request))
             {
                 if (!seen.Add(entry.DistinguishedName))
                 {
@@ -121,6 +119,27 @@ public sealed class AdScanner
         }
 
         return results;
+    }
+
+    /// <summary>
+    /// Asks for the results a page at a time: AD refuses an unpaged search that finds more objects
+    /// than its page size limit, 1000 by default.
+    /// </summary>
+    private List<SearchResultEntry> SendPaged(SearchRequest request)
+    {
+        var page = new PageResultRequestControl(1000);
+        request.Controls.Add(page);
+        var entries = new List<SearchResultEntry>();
+        while (true)
+        {
+            var response = (SearchResponse)_connection!.SendRequest(request);
+            entries.AddRange(response.Entries.Cast<SearchResultEntry>());
+            page.Cookie = response.Controls.OfType<PageResultResponseControl>().FirstOrDefault()?.Cookie ?? [];
+            if (page.Cookie.Length == 0)
+            {
+                return entries;
+            }
+        }
     }
 
     private static string? GetValue(SearchResultEntry e, string attr)

@@ -3,6 +3,7 @@
 // Mono's Novell.Directory.Ldap.
 using System.Collections;
 using System.Net;
+using Novell.Directory.Ldap.Asn1;
 using Ldap = Novell.Directory.Ldap;
 
 namespace System.DirectoryServices.Protocols;
@@ -79,7 +80,9 @@ public sealed class LdapConnection(LdapDirectoryIdentifier identifier)
             Bind();
         }
 
-        var results = _ldap!.Search(request.DistinguishedName ?? "", (int)request.Scope, request.Filter, request.Attributes, false);
+        var constraints = _ldap!.SearchConstraints;
+        constraints.setControls(request.Controls.OfType<PageResultRequestControl>().Select(c => c.ToLdap()).ToArray());
+        var results = _ldap.Search(request.DistinguishedName ?? "", (int)request.Scope, request.Filter, request.Attributes, false, constraints);
         var response = new SearchResponse();
         while (results.hasMore())
         {
@@ -93,6 +96,8 @@ public sealed class LdapConnection(LdapDirectoryIdentifier identifier)
             }
         }
 
+        response.Controls = (results.ResponseControls ?? []).Where(c => c.ID == PageResultRequestControl.Oid)
+            .Select(c => new PageResultResponseControl(c.getValue())).ToArray();
         return response;
     }
 }
@@ -103,11 +108,51 @@ public sealed class SearchRequest(string? distinguishedName, string ldapFilter, 
     public string Filter { get; } = ldapFilter;
     public SearchScope Scope { get; } = searchScope;
     public string[] Attributes { get; } = attributeList;
+    public List<DirectoryControl> Controls { get; } = [];
 }
 
 public sealed class SearchResponse
 {
     public List<SearchResultEntry> Entries { get; } = [];
+    public DirectoryControl[] Controls { get; internal set; } = [];
+}
+
+public abstract class DirectoryControl
+{
+}
+
+/// <summary>
+/// The paged results control of RFC 2696: its value is the page size and the cookie that the
+/// previous page ended with, empty for the first page.
+/// </summary>
+public sealed class PageResultRequestControl(int pageSize) : DirectoryControl
+{
+    internal const string Oid = "1.2.840.113556.1.4.319";
+
+    public byte[] Cookie { get; set; } = [];
+
+    internal Ldap.LdapControl ToLdap()
+    {
+        var value = new Asn1Sequence();
+        value.add(new Asn1Integer(pageSize));
+        value.add(new Asn1OctetString((sbyte[])(Array)Cookie));
+        return new Ldap.LdapControl(Oid, true, value.getEncoding(new LBEREncoder()));
+    }
+}
+
+/// <summary>
+/// The server's answer holds a page size estimate and the cookie for the next page; an empty
+/// cookie means the last page.
+/// </summary>
+public sealed class PageResultResponseControl : DirectoryControl
+{
+    internal PageResultResponseControl(sbyte[] value)
+    {
+        var answer = (Asn1Sequence)new LBERDecoder().decode(value);
+        Cookie = (byte[])(Array)((Asn1OctetString)answer.get_Renamed(1)).byteValue();
+    }
+
+    public byte[] Cookie { get; }
 }
 
 public sealed class SearchResultEntry
