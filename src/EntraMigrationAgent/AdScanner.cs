@@ -13,6 +13,7 @@ public sealed class AdScanner
     public void Connect(AdConnectionSettings settings)
     {
         var directory = new LdapDirectoryIdentifier(settings.Server, settings.Port);
+        _connection?.Dispose();
         _connection = new LdapConnection(directory)
         {
             AuthType = AuthType.Negotiate,

@@ -51,7 +51,7 @@ public sealed class LdapSessionOptions
     public TimeSpan SendTimeout { get; set; }
 }
 
-public sealed class LdapConnection(LdapDirectoryIdentifier identifier)
+public sealed class LdapConnection(LdapDirectoryIdentifier identifier) : IDisposable
 {
     private Ldap.LdapConnection? _ldap;
 
@@ -100,6 +100,8 @@ public sealed class LdapConnection(LdapDirectoryIdentifier identifier)
             .Select(c => new PageResultResponseControl(c.getValue())).ToArray();
         return response;
     }
+
+    public void Dispose() => _ldap?.Disconnect();
 }
 
 public sealed class SearchRequest(string? distinguishedName, string ldapFilter, SearchScope searchScope, params string[] attributeList)
