@@ -234,7 +234,7 @@ public sealed class MainForm : Form
 
     private void RenderStart()
     {
-        var p = new Label
+        var heading = new Label
         {
             Text = "Cloud Entra Migration Agent",
             Left = 0,
@@ -245,7 +245,7 @@ public sealed class MainForm : Form
             ForeColor = FgPrimary,
             BackColor = BgMain
         };
-        var q = new Label
+        var intro = new Label
         {
             Text = "This Windows agent connects to on-prem Active Directory, scans selected OUs, and securely sends users, groups, and computers to your cloud migration project.",
             Left = 0,
@@ -255,8 +255,8 @@ public sealed class MainForm : Form
             ForeColor = FgMuted,
             BackColor = BgMain
         };
-        _content.Controls.Add(p);
-        _content.Controls.Add(q);
+        _content.Controls.Add(heading);
+        _content.Controls.Add(intro);
     }
 
     private void RenderSignIn()
@@ -271,7 +271,7 @@ public sealed class MainForm : Form
 
     private void RenderApi()
     {
-        var q = new Label
+        var hint = new Label
         {
             Text = "Enter the API key to bind the project",
             Left = 0,
@@ -281,7 +281,7 @@ public sealed class MainForm : Form
             ForeColor = FgMuted,
             BackColor = BgMain
         };
-        _content.Controls.Add(q);
+        _content.Controls.Add(hint);
         _content.Controls.Add(Label("API Key", 100));
         // Prefills from config: the signed-in key at first, and what was last bound on returning.
         _apiKey = TextBox(_config.ApiKey ?? "", 125);
