@@ -94,11 +94,10 @@ public sealed class MainForm : Form
         nav.Controls.AddRange([_previous, _next, _status]);
         // Buttons are placed from the right edge on each resize: Previous 260px and Next 130px
         // from the panel's right side.
-        nav.SizeChanged += (s, _) =>
+        nav.SizeChanged += (_, _) =>
         {
-            int w = ((Panel)s!).Width;
-            _previous.Left = w - 260;
-            _next.Left = w - 130;
+            _previous.Left = nav.Width - 260;
+            _next.Left = nav.Width - 130;
         };
 
         // Sidebar
@@ -217,7 +216,7 @@ public sealed class MainForm : Form
 
     private TextBox TextBox(string text, int top, bool password = false)
     {
-        var box = new TextBox
+        return new TextBox
         {
             Text = text,
             Left = 0,
@@ -229,7 +228,6 @@ public sealed class MainForm : Form
             ForeColor = FgPrimary,
             BorderStyle = BorderStyle.FixedSingle
         };
-        return box;
     }
 
     private void RenderStart()
@@ -374,8 +372,7 @@ public sealed class MainForm : Form
             }
             else if (_step == 2)
             {
-                var ok = await _api.BindProjectAsync(_apiKey.Text.Trim(), _project.Text.Trim());
-                if (!ok)
+                if (!await _api.BindProjectAsync(_apiKey.Text.Trim(), _project.Text.Trim()))
                 {
                     MessageBox.Show("Project binding failed.");
                     return;
