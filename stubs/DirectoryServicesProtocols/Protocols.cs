@@ -53,6 +53,12 @@ public sealed class LdapSessionOptions
 
 public sealed class LdapConnection(LdapDirectoryIdentifier identifier) : IDisposable
 {
+    /// <summary>
+    /// Every connection stays referenced while the process runs, as Novell's finalizer disconnects
+    /// by aborting the reader thread, and that can crash Mono.
+    /// </summary>
+    private static readonly List<Ldap.LdapConnection> Opened = [];
+
     private Ldap.LdapConnection? _ldap;
 
     public AuthType AuthType { get; set; }
@@ -63,12 +69,31 @@ public sealed class LdapConnection(LdapDirectoryIdentifier identifier) : IDispos
     {
         var ldap = new Ldap.LdapConnection { SecureSocketLayer = SessionOptions.SecureSocketLayer };
         ldap.Constraints = new Ldap.LdapSearchConstraints { TimeLimit = (int)SessionOptions.SendTimeout.TotalMilliseconds };
+        lock (Opened)
+        {
+            Opened.Add(ldap);
+        }
+
         ldap.Connect(identifier.Server, identifier.PortNumber);
         // A domain controller takes user@domain; it refuses DOMAIN\user in a simple bind.
         var name = string.IsNullOrEmpty(Credential.Domain) ? Credential.UserName : Credential.UserName + "@" + Credential.Domain;
-        ldap.Bind(SessionOptions.ProtocolVersion, name, Credential.Password);
+        try
+        {
+            ldap.Bind(SessionOptions.ProtocolVersion, name, Credential.Password);
+        }
+        catch
+        {
+            Unbind(ldap);
+            throw;
+        }
+
         _ldap = ldap;
     }
+
+    /// <summary>
+    /// The server hangs up on an unbind request, and Novell's reader thread then ends by itself.
+    /// </summary>
+    private static void Unbind(Ldap.LdapConnection ldap) => ldap.SendRequest(new Ldap.LdapUnbindRequest(null), null);
 
     /// <summary>
     /// Binds first when Bind has not succeeded yet.
@@ -101,7 +126,13 @@ public sealed class LdapConnection(LdapDirectoryIdentifier identifier) : IDispos
         return response;
     }
 
-    public void Dispose() => _ldap?.Disconnect();
+    public void Dispose()
+    {
+        if (_ldap is not null)
+        {
+            Unbind(_ldap);
+        }
+    }
 }
 
 public sealed class SearchRequest(string? distinguishedName, string ldapFilter, SearchScope searchScope, params string[] attributeList)
