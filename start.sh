@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 source stubs/stand-ins.sh
 install_missing
 if [ -z "${DISPLAY:-}" ]; then
-  echo "No display: run it as xvfb-run -a ./start.sh" >&2
+  echo "No display: run it as xvfb-run -a -s -noreset ./start.sh" >&2
   exit 1
 fi
 start_stand_ins

@@ -7,4 +7,4 @@ source stubs/stand-ins.sh
 install_missing
 export MIGRATION_API_UPLOADS=$work/uploads
 start_stand_ins
-xvfb-run -a dotnet test tests/EntraMigrationAgent.Tests --no-build
+xvfb-run -a -s -noreset dotnet test tests/EntraMigrationAgent.Tests --no-build
